@@ -1,4 +1,3 @@
-#!/usr/bin/env python3
 # Stand-in for Google's sign-in servers (OAuth authorization and token endpoints), for runs on this machine.
 # python3 stubs/signin_server.py [port]: serves on 127.0.0.1 and prints the port it took.
 import json, secrets, sys

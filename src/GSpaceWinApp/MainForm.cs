@@ -19,15 +19,15 @@ namespace GSpaceWinApp
             Height = 210;
 
             Controls.Add(new Label { Text = "Client ID", Left = 12, Top = 15, Width = 85 });
-            clientIdTxt = new TextBox { Left = 100, Top = 12, Width = 290, Text = config.ClientId ?? string.Empty };
+            clientIdTxt = new TextBox { Left = 100, Top = 12, Width = 290, Text = config.ClientId };
             Controls.Add(clientIdTxt);
 
             Controls.Add(new Label { Text = "Client secret", Left = 12, Top = 45, Width = 85 });
-            secretTxt = new TextBox { Left = 100, Top = 42, Width = 290, UseSystemPasswordChar = true, Text = config.ClientSecret ?? string.Empty };
+            secretTxt = new TextBox { Left = 100, Top = 42, Width = 290, UseSystemPasswordChar = true, Text = config.ClientSecret };
             Controls.Add(secretTxt);
 
             Controls.Add(new Label { Text = "Bucket", Left = 12, Top = 75, Width = 85 });
-            bucketLbl = new Label { Left = 100, Top = 75, Width = 205, Text = config.BucketName ?? string.Empty };
+            bucketLbl = new Label { Left = 100, Top = 75, Width = 205, Text = config.BucketName };
             bucketBtn = new Button { Text = "Bucket...", Left = 315, Top = 70, Width = 75 };
             bucketBtn.Click += (s, e) => ChooseBucket();
             Controls.Add(bucketLbl);
