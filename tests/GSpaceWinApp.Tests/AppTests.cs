@@ -8,10 +8,10 @@ using Xunit;
 
 namespace GSpaceWinApp.Tests
 {
-    public class JobTests
+    public class AppTests
     {
         // keep off the user's own settings and tokens (Mono's ApplicationData)
-        static JobTests()
+        static AppTests()
         {
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Path.GetTempPath(), "gspace-tests-" + Guid.NewGuid()));
         }
